@@ -69,20 +69,21 @@ namespace Tests
 			var repository = Get<ISavedOptionsRepository>();
 			var live = Get<MailOptions>();
 			var fromAnotherServer = Guid.NewGuid();
+			var optionsEvent = Get<IEventRegistry>().Get(EventId);
 			repository.Save(Mail, new MailOptions { Sender = "other@example.com", Retries = 1 }, "admin");
 
 			RemoteEvents.RaiseEvent(Mail);
 			Assert.Equal(3, live.Retries);
 
-			Get<IEventRegistry>().Get(EventId).Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = Mail });
+			optionsEvent.Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = Mail });
 			Assert.Equal(1, live.Retries);
 
 			repository.SetEnabled(Mail, false);
-			Get<IEventRegistry>().Get(EventId).Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = Mail });
+			optionsEvent.Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = Mail });
 			Assert.Equal(3, live.Retries);
 			Assert.Equal("site@example.com", live.Sender);
 
-			Get<IEventRegistry>().Get(EventId).Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = "No.Such.Options, Nowhere" });
+			optionsEvent.Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = "No.Such.Options, Nowhere" });
 		}
 
 		[Fact]
