@@ -66,13 +66,13 @@ namespace EPiServer.Labs.ConfigurationManager
 				// is copied in.
 				DefaultOptionsResolver.Add(objectType.AssemblyQualifiedName, options);
 				var customOptions = ServiceLocator.Current.GetInstance<ISavedOptionsRepository>().Load(objectType.AssemblyQualifiedName);
-				if (customOptions == null || !customOptions.Active)
+				if (customOptions == null || !customOptions.Active || !customOptions.IsValid)
 				{
 					return;
 				}
 
-				// Only active overrides are applied. A missing or disabled row leaves the instance
-				// as configured.
+				// Only active, valid overrides are applied. A missing, disabled or invalid row leaves
+				// the instance as configured.
 				PropertyRewriter.RewritePublicProperties(customOptions.Options, options);
 			};
 		}

@@ -189,8 +189,8 @@ namespace EPiServer.Labs.ConfigurationManager
 			var isActive = chk.Checked;
 			var result = _repository.Service.Load(type);
 			_repository.Service.SetEnabled(type, isActive);
-			// Enabling applies the stored options. Disabling restores the default snapshot.
-			PropertyRewriter.Patch(optionsType, isActive ? result.Options : DefaultOptionsResolver.Get(type));
+			// Enabling applies the stored options when they are valid. Otherwise the default snapshot is restored.
+			PropertyRewriter.Patch(optionsType, isActive && result.IsValid ? result.Options : DefaultOptionsResolver.Get(type));
 		}
 
 		protected void OnSelectedTypeChanged(object sender, EventArgs e)

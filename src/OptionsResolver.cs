@@ -53,7 +53,7 @@ namespace EPiServer.Labs.ConfigurationManager
 
 				// Nested types of non-public classes and namespaces containing ".Internal" are
 				// left out.
-				var isNotInternalNameSpace = type.IsVisible && !type.Namespace.Contains(".Internal");
+				var isNotInternalNameSpace = type.IsVisible && !(type.Namespace ?? "").Contains(".Internal");
 				if (hasOptionsAttribute && !isInOtherOptionsAssemblies && isNotInternalNameSpace)
 				{
 					yield return type;

@@ -1,9 +1,9 @@
 /*
  * Carries option changes between servers through the platform event system. Initialize subscribes
- * Raised to a fixed event id. RaiseEvent sends only the assembly-qualified name, with a fixed
- * raiser id. A receiver skips events with its own raiser id. Otherwise it reloads the override
+ * Raised to a fixed event id. RaiseEvent sends only the assembly-qualified name, with this server's
+ * raiser id, made at start. A receiver skips events with its own raiser id. Otherwise it reloads the override
  * through the repository and patches the live instance with the active override, or with the
- * default snapshot when the row is missing or disabled.
+ * default snapshot when the row is missing, disabled or invalid.
  */
 using EPiServer.Events;
 using EPiServer.Events.Clients;
@@ -19,7 +19,7 @@ namespace EPiServer.Labs.ConfigurationManager
 	[ServiceConfiguration(typeof(RemoteEvents))]
 	public class RemoteEvents : IInitializableModule
 	{
-		private static readonly Guid RaiserId = new Guid("F080ABD6-9BB0-4DC0-9D95-265472FA1CC6");
+		private static readonly Guid RaiserId = Guid.NewGuid();
 		private static readonly Guid EventId = new Guid("888B5C89-9B0F-4E67-A3B0-6E660AB9A60F");
 
 		public void Initialize(InitializationEngine context)
@@ -47,8 +47,8 @@ namespace EPiServer.Labs.ConfigurationManager
 
 			var savedOptions = repository.Load(updatedOptions.AssemblyQualifiedName);
 
-			// A missing or disabled override restores the default snapshot.
-			PropertyRewriter.PatchCurrent(type, savedOptions != null && savedOptions.Active ? savedOptions.Options : DefaultOptionsResolver.Get(updatedOptions.AssemblyQualifiedName));
+			// A missing, disabled or invalid override restores the default snapshot.
+			PropertyRewriter.PatchCurrent(type, savedOptions != null && savedOptions.Active && savedOptions.IsValid ? savedOptions.Options : DefaultOptionsResolver.Get(updatedOptions.AssemblyQualifiedName));
 		}
 
 		public static void RaiseEvent(string assemblyQualifiedName)

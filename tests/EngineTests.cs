@@ -12,6 +12,10 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+public class TypeInTheGlobalNamespace
+{
+}
+
 namespace Tests
 {
 	[Options]
@@ -68,7 +72,7 @@ namespace Tests
 			new InitializationEngine().Initialize();
 			var repository = Get<ISavedOptionsRepository>();
 			var live = Get<MailOptions>();
-			var fromAnotherServer = Guid.NewGuid();
+			var fromAnotherServer = RaiserIdOfAnotherServer();
 			var optionsEvent = Get<IEventRegistry>().Get(EventId);
 			repository.Save(Mail, new MailOptions { Sender = "other@example.com", Retries = 1 }, "admin");
 
@@ -84,6 +88,23 @@ namespace Tests
 			Assert.Equal("site@example.com", live.Sender);
 
 			optionsEvent.Raise(fromAnotherServer, new UpdatedOptions { AssemblyQualifiedName = "No.Such.Options, Nowhere" });
+		}
+
+		private static Guid RaiserIdOfAnotherServer()
+		{
+			var otherServer = AppDomain.CreateDomain("other server", null, AppDomain.CurrentDomain.SetupInformation);
+			otherServer.DoCallBack(RaiseFromThisServer);
+			var raiserId = (Guid)otherServer.GetData("raiser");
+			AppDomain.Unload(otherServer);
+			return raiserId;
+		}
+
+		private static void RaiseFromThisServer()
+		{
+			AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+			new InitializationEngine().Initialize();
+			Get<IEventRegistry>().Get(EventId).Raised += (sender, e) => AppDomain.CurrentDomain.SetData("raiser", e.RaiserId);
+			RemoteEvents.RaiseEvent(Mail);
 		}
 
 		[Fact]
@@ -109,14 +130,16 @@ namespace Tests
 		[Fact]
 		public void ARowThatNoLongerFitsItsClassReadsBackInvalid()
 		{
+			new DynamicDataStoreFactory().CreateStore(typeof(OptionsDDS)).Save(new OptionsDDS { OptionsClassName = Mail, SerializedOptions = "{ \"Sender\": \"a@example.com\" }" });
 			new InitializationEngine().Initialize();
-			var factory = Get<DynamicDataStoreFactory>();
-			factory.CreateStore(typeof(OptionsDDS)).Save(new OptionsDDS { OptionsClassName = Mail, SerializedOptions = "{ \"Sender\": \"a@example.com\" }" });
 
 			var row = Get<ISavedOptionsRepository>().LoadAll().Single();
 
 			Assert.False(row.IsValid);
 			Assert.Null(row.Options);
+			Assert.Equal("site@example.com", Get<MailOptions>().Sender);
+			Get<IEventRegistry>().Get(EventId).Raise(Guid.NewGuid(), new UpdatedOptions { AssemblyQualifiedName = Mail });
+			Assert.Equal(3, Get<MailOptions>().Retries);
 		}
 
 		[Fact]

@@ -22,12 +22,13 @@ namespace Tests
 		private const string Override = "{ \"Greeting\": \"Hello\", \"PageSize\": 5, \"ShowBanner\": false }";
 		private readonly Process _host;
 		private readonly string _url;
+		private readonly string _site;
 		private string _page;
 
 		public PageTests()
 		{
 			var built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/bin/site"));
-			var site = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			var site = _site = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			foreach (var file in Directory.GetFiles(built, "*", SearchOption.AllDirectories).Where(f => !f.Contains("App_Data")))
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(built, site)));
@@ -162,6 +163,15 @@ namespace Tests
 
 			SetActive(true);
 			Assert.Equal(7, LivePageSize());
+
+			SetActive(false);
+			var store = Directory.GetFiles(_site, "*OptionsDDS.json", SearchOption.AllDirectories).Single();
+			var rows = JObject.Parse(File.ReadAllText(store));
+			foreach (var row in rows.Properties())
+				row.Value["SerializedOptions"] = "{ \"PageSize\": 7 }";
+			File.WriteAllText(store, rows.ToString());
+			SetActive(true);
+			Assert.Equal(10, LivePageSize());
 		}
 	}
 }
