@@ -1,9 +1,9 @@
 /*
  * Carries option changes between servers through the platform event system. Initialize subscribes
  * Raised to a fixed event id. RaiseEvent sends only the assembly-qualified name, with this server's
- * raiser id, made at start. A receiver skips events with its own raiser id. Otherwise it reloads the override
- * through the repository and patches the live instance with the active override, or with the
- * default snapshot when the row is missing, disabled or invalid.
+ * raiser id, made at start. A receiver skips events with its own raiser id. Otherwise it reloads
+ * the override through the repository and patches the live instance with the active override, or
+ * with the default snapshot when the row is missing, disabled or invalid.
  */
 using EPiServer.Events;
 using EPiServer.Events.Clients;
