@@ -176,21 +176,21 @@ namespace EPiServer.Labs.ConfigurationManager
 		{
 			// The hidden fullTypeName field in the clicked control's repeater row holds the stored
 			// key.
-			var clickedType = (sender as Control).NamingContainer as RepeaterItem;
-			var fullTypeName = clickedType.FindControl("fullTypeName") as HiddenField;
+			var repeaterItem = (sender as Control).NamingContainer as RepeaterItem;
+			var fullTypeName = repeaterItem.FindControl("fullTypeName") as HiddenField;
 			return fullTypeName.Value;
 		}
 
 		protected void ToggleEnabled(object sender, EventArgs e)
 		{
 			var chk = sender as CheckBox;
-			var type = GetClickedType(sender);
-			var optionsType = Type.GetType(type, false);
+			var clickedType = GetClickedType(sender);
+			var optionsType = Type.GetType(clickedType, false);
 			var isActive = chk.Checked;
-			var result = _repository.Service.Load(type);
-			_repository.Service.SetEnabled(type, isActive);
+			var result = _repository.Service.Load(clickedType);
+			_repository.Service.SetEnabled(clickedType, isActive);
 			// Enabling applies the stored options when they are valid. Otherwise the default snapshot is restored.
-			PropertyRewriter.Patch(optionsType, isActive && result.IsValid ? result.Options : DefaultOptionsResolver.Get(type));
+			PropertyRewriter.Patch(optionsType, isActive && result.IsValid ? result.Options : DefaultOptionsResolver.Get(clickedType));
 		}
 
 		protected void OnSelectedTypeChanged(object sender, EventArgs e)
