@@ -97,7 +97,6 @@ namespace EPiServer.Labs.ConfigurationManager
 		protected void DeleteConfig(object sender, EventArgs e)
 		{
 			var clickedType = GetClickedType(sender);
-			var optionsClass = _repository.Service.Load(clickedType);
 			_repository.Service.Delete(clickedType);
 			// Rebinding comes before patching, so the list already reflects the delete.
 			BindSavedOptions();
