@@ -39,7 +39,7 @@ namespace EPiServer.Labs.ConfigurationManager
 		{
 			// Invoked below with two arguments, so the method taken here must accept the services
 			// and an Action.
-			var genericConnectorMethod = typeof(ServiceConfigurationProviderExtensions).GetMethods().FirstOrDefault(x => x.Name == "Configure");
+			var genericConfigureMethod = typeof(ServiceConfigurationProviderExtensions).GetMethods().FirstOrDefault(x => x.Name == "Configure");
 
 			// The cast only succeeds when the services are backed by StructureMap.
 			var structureMapConfig = (StructureMapConfiguration) ((ServiceConfigurationContext) sender).Services;
@@ -50,7 +50,7 @@ namespace EPiServer.Labs.ConfigurationManager
 			var typesWithOptions = optionsResolver.GetOptions();
 			foreach (var optionsType in typesWithOptions)
 			{
-				genericConnectorMethod.MakeGenericMethod(optionsType).Invoke(null, new object[]
+				genericConfigureMethod.MakeGenericMethod(optionsType).Invoke(null, new object[]
 				{
 					e.Services,
 					LoadCustomOptions(optionsType)
