@@ -45,8 +45,8 @@ namespace EPiServer.Labs.ConfigurationManager
 			var structureMapConfig = (StructureMapConfiguration) ((ServiceConfigurationContext) sender).Services;
 			var container = structureMapConfig.Container;
 			var optionsClassLookup = container.GetInstance<EPiServer.Framework.TypeScanner.ITypeScannerLookup>();
-			var syncronizedCache = container.GetInstance<ISynchronizedObjectInstanceCache>();
-			var optionsResolver = new OptionsResolver(optionsClassLookup, syncronizedCache);
+			var synchronizedCache = container.GetInstance<ISynchronizedObjectInstanceCache>();
+			var optionsResolver = new OptionsResolver(optionsClassLookup, synchronizedCache);
 			var typesWithOptions = optionsResolver.GetOptions();
 			foreach (var optionsType in typesWithOptions)
 			{
