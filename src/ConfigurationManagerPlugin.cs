@@ -188,7 +188,8 @@ namespace EPiServer.Labs.ConfigurationManager
 			var isActive = chk.Checked;
 			var result = _repository.Service.Load(clickedType);
 			_repository.Service.SetEnabled(clickedType, isActive);
-			// Enabling applies the stored options when they are valid. Otherwise the default snapshot is restored.
+			// Enabling applies the stored options when they are valid. Otherwise the default snapshot
+			// is restored.
 			PropertyRewriter.Patch(optionsType, isActive && result.IsValid ? result.Options : DefaultOptionsResolver.Get(clickedType));
 		}
 
